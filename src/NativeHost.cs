@@ -240,7 +240,7 @@ internal sealed class NativeHost
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose output folder",
-            UseDescriptionForTitle = true,
+            // UseDescriptionForTitle = true,
         };
         return dialog.ShowDialog(_form) != DialogResult.OK
             ? JsonValue.Create(string.Empty)!

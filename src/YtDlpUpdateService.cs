@@ -352,8 +352,8 @@ sealed class YtDlpUpdateService
     // Content-Length is optional. When it is missing, the running count below enforces the size.
     if (response.Content.Headers.ContentLength is { } length && length != release.Size)
       throw new ToolUpdateException("integrity", "The download size differs from the official release metadata.");
-    await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-    await using var output = new FileStream(stage, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+    using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+    using var output = new FileStream(stage, FileMode.CreateNew, FileAccess.Write, FileShare.None,
       81920, FileOptions.Asynchronous);
     using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
     var buffer = new byte[81920];
@@ -385,7 +385,7 @@ sealed class YtDlpUpdateService
     using var response = await SendTrustedAsync(uri, ct).ConfigureAwait(false);
     if (response.Content.Headers.ContentLength is { } length && length > maximum)
       throw new ToolUpdateException("integrity", "GitHub returned an oversized response.");
-    await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+    using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
     using var output = new MemoryStream();
     var buffer = new byte[16 * 1024];
     int count;
@@ -429,7 +429,7 @@ sealed class YtDlpUpdateService
           continue;
         }
         if (!response.IsSuccessStatusCode)
-          throw new HttpRequestException("GitHub could not provide the component update (HTTP " + (int)response.StatusCode + ").", null, response.StatusCode);
+          throw new HttpRequestException("GitHub could not provide the component update (HTTP " + (int)response.StatusCode + ").");
         return response;
       }
       catch
