@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
@@ -46,8 +48,20 @@ internal sealed class MainForm : Form
         ForeColor = light ? SystemColors.WindowText : Color.Gainsboro;
     }
 
-    /// <summary>Runs fn on the UI thread and returns its result.</summary>
-    public T Invoke<T>(Func<T> fn) => (T)base.Invoke(fn);
+    /// <summary>Runs fn on the UI thread and returns its result, or throws its exception.</summary>
+    public T Invoke<T>(Func<T> fn)
+    {
+        try
+        {
+            return (T)base.Invoke(fn);
+        }
+        catch (TargetInvocationException ex) when (ex.InnerException is not null)
+        {
+            // Mono wraps the exception; .NET Framework throws it as it is.
+            ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            throw;
+        }
+    }
 
     protected override async void OnLoad(EventArgs e)
     {

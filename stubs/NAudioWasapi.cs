@@ -63,7 +63,6 @@ namespace NAudio.CoreAudioApi
         private const int Rate = 48000;
         private readonly double _pitch;
         private volatile bool _stop;
-        private Thread? _thread;
 
         public WasapiCapture(MMDevice captureDevice) => _pitch = captureDevice.Pitch;
 
@@ -75,17 +74,12 @@ namespace NAudio.CoreAudioApi
         public void StartRecording()
         {
             _stop = false;
-            _thread = new Thread(Capture) { IsBackground = true, Name = "WASAPI stand-in" };
-            _thread.Start();
+            new Thread(Capture) { IsBackground = true, Name = "WASAPI stand-in" }.Start();
         }
 
         public void StopRecording() => _stop = true;
 
-        public void Dispose()
-        {
-            StopRecording();
-            if (_thread != Thread.CurrentThread) _thread?.Join();
-        }
+        public void Dispose() => StopRecording();
 
         /// <summary>Delivers the frames that the time passed since the start calls for.</summary>
         private void Capture()

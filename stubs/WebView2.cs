@@ -129,8 +129,8 @@ namespace Microsoft.Web.WebView2.Core
                 _owner.Invoke(new Action(() => WebResourceRequested?.Invoke(this, args)));
             using var body = new MemoryStream();
             using (var content = args.Response?.Content) content?.CopyTo(body);
-            Console.WriteLine((args.Response?.StatusCode ?? 404) + " " + body.Length);
             if (parts[0] == "GET" && parts.Length > 2) File.WriteAllBytes(parts[2], body.ToArray());
+            Console.WriteLine((args.Response?.StatusCode ?? 404) + " " + body.Length);
             if (args.Response?.HeaderText.Contains("application/json") == true)
                 Console.WriteLine(Encoding.UTF8.GetString(body.ToArray()));
         }
