@@ -8,6 +8,9 @@ namespace WaveSmith.Tests;
 /// <summary>A host over a data folder of its own, joined to its window as the program joins them.</summary>
 public sealed class Harness : IDisposable
 {
+    // A window would otherwise take over the test thread's awaits, with no message loop to run them.
+    static Harness() => WindowsFormsSynchronizationContext.AutoInstall = false;
+
     public Harness(string? dataDir = null)
     {
         DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "wavesmith-test-" + Guid.NewGuid().ToString("N"));
