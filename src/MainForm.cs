@@ -17,7 +17,6 @@ internal sealed class MainForm : Form
     /// <summary>Host of the page's requests for opened files and export bytes.</summary>
     private const string NativeHostName = "native.wavesmith.local";
     private const string Cors = "Access-Control-Allow-Origin: *";
-    private readonly AppStore _store;
     private readonly NativeHost _host;
     private readonly WebView2 _web = new() { Dock = DockStyle.Fill };
     private string[] _files;
@@ -25,15 +24,15 @@ internal sealed class MainForm : Form
     public MainForm(string[] files, AppStore? store)
     {
         _files = files;
-        _store = store ?? new AppStore(Path.Combine(
+        store ??= new AppStore(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Brand.DataFolderName));
-        _host = new NativeHost(this, _store);
+        _host = new NativeHost(this, store);
         Text = Brand.Name;
         ClientSize = new Size(1280, 800);
         if (File.Exists(_host.BrandIconPath))
             Icon = new Icon(_host.BrandIconPath);
         Controls.Add(_web);
-        var settings = _store.Settings();
+        var settings = store.Settings();
         ApplyTheme(settings.GetValueOrDefault("theme") == "light" ? "light" : "dark");
         TopMost = settings.TryGetValue("alwaysOnTop", out var top) &&
                   (top == "1" || top.Equals("true", StringComparison.OrdinalIgnoreCase));
