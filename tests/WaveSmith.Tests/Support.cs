@@ -55,11 +55,10 @@ public sealed class Harness : IDisposable
     /// <summary>Runs a program to its end and returns its standard output.</summary>
     public static string Run(string fileName, params string[] args)
     {
-        var info = new ProcessStartInfo(fileName) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
+        using var process = NativeTools.Start(fileName, args);
+        var errors = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        process.StandardError.ReadToEnd();
+        errors.Wait();
         process.WaitForExit();
         return output.Trim();
     }
