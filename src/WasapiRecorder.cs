@@ -84,7 +84,7 @@ internal sealed class WasapiRecorder : IDisposable
     {
         lock (_gate)
         {
-            if (_state == "recording") throw new InvalidOperationException("rec-busy");
+            if (_state is "recording" or "stopping") throw new InvalidOperationException("rec-busy");
             TearDownLocked(cancel: true);
         }
 
@@ -249,20 +249,23 @@ internal sealed class WasapiRecorder : IDisposable
 
     public JsonObject Stop()
     {
+        Slot? a, b;
         lock (_gate)
         {
             if (_state is not ("recording" or "stopping")) throw new InvalidOperationException("rec-idle");
+            a = _a;
+            b = _b;
         }
         RequestStop();
         // Only slot A gates success: if it does not signal within 8 s the whole take is torn down
         // and deleted. Slot B gets its own 8 s wait, but its timeout is ignored and finalization
         // proceeds.
-        if (_a is null || !_a.Stopped.Wait(8000))
+        if (a is null || !a.Stopped.Wait(8000))
         {
             lock (_gate) TearDownLocked(cancel: true);
             throw new InvalidOperationException("rec-timeout");
         }
-        _b?.Stopped.Wait(8000);
+        b?.Stopped.Wait(8000);
 
         string path;
         string kind;
@@ -512,7 +515,8 @@ internal sealed class WasapiRecorder : IDisposable
         if (got < raw.Length) Array.Resize(ref raw, Math.Max(0, got));
         totalFrames = raw.Length / Math.Max(1, r.WaveFormat.Channels);
         if (r.WaveFormat.Channels != ch) raw = Downmix(raw, r.WaveFormat.Channels, ch);
-        if (srcRate == targetRate) return (raw, totalFrames, ch);
+        // A source with no frames, e.g. a loopback that got no packets, stays empty at any rate.
+        if (srcRate == targetRate || totalFrames == 0) return (raw, totalFrames, ch);
 
         // Output length scales by the rate ratio, e.g. 44100 frames to 48000 Hz gives 48000
         // frames, at least one.

@@ -291,8 +291,7 @@ sealed class YtDlpUpdateService
       if (_isDownloadBusy()) throw new ToolUpdateException("download-busy");
       try
       {
-        // File.Replace keeps the old file at the backup path. That backup file is never deleted
-        // here.
+        // File.Replace keeps the old file at the backup path; it is deleted once the swap is done.
         if (File.Exists(dest)) File.Replace(stage, dest, backup, true);
         else File.Move(stage, dest);
       }
@@ -301,6 +300,7 @@ sealed class YtDlpUpdateService
         throw new ToolUpdateException("download-busy",
           "The component is still in use. Finish the download and try again.", ex);
       }
+      TryDeleteStage(backup);
       // A throwing progress callback must not turn a completed swap into a reported failure.
       try { progress?.Invoke(100); } catch { }
     }

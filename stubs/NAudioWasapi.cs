@@ -1,8 +1,9 @@
 // Stand-in for NAudio's WASAPI device classes, which need Windows audio devices (COM); compiled only off
 // Windows. It keeps NAudio's namespaces, type and member names for exactly the members WasapiRecorder calls;
-// the real NAudio package serves everything else. There is one microphone (capture) and one output (render),
-// each the default of its flow. A capture delivers a steady tone of its device's own pitch as 48 kHz stereo
+// the real NAudio package serves everything else. There is one microphone (capture) and two outputs (render),
+// the first of each flow its default. A capture delivers a steady tone of its device's own pitch as 48 kHz stereo
 // 32-bit float packets about every 10 ms, on a thread of its own, from StartRecording until StopRecording.
+// Nothing plays on the idle output: like a real loopback capture while nothing plays, it sends no packets.
 using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi
@@ -42,6 +43,7 @@ namespace NAudio.CoreAudioApi
         [
             new("{stand-in-microphone}", "Stand-in microphone", DataFlow.Capture, 440),
             new("{stand-in-output}", "Stand-in output", DataFlow.Render, 660),
+            new("{stand-in-idle-output}", "Stand-in idle output", DataFlow.Render, 0),
         ];
 
         public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState dwStateMask) =>
@@ -89,6 +91,7 @@ namespace NAudio.CoreAudioApi
             while (!_stop)
             {
                 Thread.Sleep(10);
+                if (_pitch == 0) continue;
                 var due = clock.ElapsedTicks * Rate / System.Diagnostics.Stopwatch.Frequency;
                 var buffer = new byte[(due - sent) * 8];
                 for (var i = 0; sent < due; i++, sent++)

@@ -6,6 +6,7 @@ public class RecorderTests
 {
     private const string Microphone = "{stand-in-microphone}";
     private const string Output = "{stand-in-output}";
+    private const string IdleOutput = "{stand-in-idle-output}";
 
     private static float[] Samples(string path)
     {
@@ -26,9 +27,9 @@ public class RecorderTests
     {
         using var h = new Harness();
         var devices = h.Call("recDevices").AsArray();
-        Assert.Equal([Microphone, Output], devices.Select(d => d!["id"]!.GetValue<string>()));
-        Assert.Equal(["capture", "loopback"], devices.Select(d => d!["kind"]!.GetValue<string>()));
-        Assert.All(devices, d => Assert.True(d!["isDefault"]!.GetValue<bool>()));
+        Assert.Equal([Microphone, Output, IdleOutput], devices.Select(d => d!["id"]!.GetValue<string>()));
+        Assert.Equal(["capture", "loopback", "loopback"], devices.Select(d => d!["kind"]!.GetValue<string>()));
+        Assert.Equal([true, true, false], devices.Select(d => d!["isDefault"]!.GetValue<bool>()));
     }
 
     [Fact]
@@ -71,6 +72,11 @@ public class RecorderTests
         Assert.Equal(Output, settings["recMixId"]!.GetValue<string>());
         Assert.Equal("mix", settings["recMixLayout"]!.GetValue<string>());
         Assert.Equal("44100", settings["recRate"]!.GetValue<string>());
+
+        // An output where nothing plays sends no packets: the microphone alone is mixed, at the rate asked for.
+        var idle = Take(h, $$"""{"deviceId":"{{Microphone}}","mixDeviceId":"{{IdleOutput}}","sampleRate":44100}""", 600);
+        Assert.Equal(44100, idle["sampleRate"]!.GetValue<int>());
+        Assert.InRange(Samples(idle["path"]!.GetValue<string>()).Max(), 0.45, 0.55);
     }
 
     [Fact]
