@@ -161,9 +161,9 @@ internal sealed class WasapiRecorder : IDisposable
         capture.ShareMode = AudioClientShareMode.Shared;
         var fmt = capture.WaveFormat;
 
-        var file = Path.Combine(_recDir, Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(file);
-        var path = Path.Combine(file, "capture.wav");
+        var dir = Path.Combine(_recDir, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, "capture.wav");
         var capChannels = Math.Max(1, fmt.Channels);
         // The file is at most stereo; captures with more channels keep only the first two (see
         // Downmix), mono stays mono.
@@ -207,9 +207,9 @@ internal sealed class WasapiRecorder : IDisposable
                 : a is not null ? a.Frames / (double)Math.Max(1, a.SampleRate) : 0;
             var peak = Math.Max(a?.Peak ?? 0, b?.Peak ?? 0);
             // Loopback slots that never see a packet are the silent-mixer giveaway.
-            var hot = _state == "recording" && (
-                (a is { Kind: "loopback", GotData: false, StartedUtc: { } so } && (DateTime.UtcNow - so).TotalSeconds > 1.2) ||
-                (b is { Kind: "loopback", GotData: false, StartedUtc: { } so2 } && (DateTime.UtcNow - so2).TotalSeconds > 1.2));
+            var silent = _state == "recording" && (
+                (a is { Kind: "loopback", GotData: false, StartedUtc: { } aStarted } && (DateTime.UtcNow - aStarted).TotalSeconds > 1.2) ||
+                (b is { Kind: "loopback", GotData: false, StartedUtc: { } bStarted } && (DateTime.UtcNow - bStarted).TotalSeconds > 1.2));
             return new JsonObject
             {
                 ["state"] = _state,
@@ -223,7 +223,7 @@ internal sealed class WasapiRecorder : IDisposable
                 ["channels"] = a?.Channels ?? 0,
                 ["mixed"] = b is not null,
                 ["layout"] = _layout,
-                ["silent"] = hot,
+                ["silent"] = silent,
                 ["error"] = _error,
             };
         }
@@ -453,18 +453,17 @@ internal sealed class WasapiRecorder : IDisposable
         // Without a target rate both sources are resampled to the higher of their rates, e.g.
         // 44100 and 48000 mix at 48000.
         var rate = targetRate > 0 ? targetRate : Math.Max(ra.WaveFormat.SampleRate, rb.WaveFormat.SampleRate);
-        var (aSamples, aFrames, channelsForOut) = ReadAll(ra, rate);
+        var (aSamples, aFrames, aCh) = ReadAll(ra, rate);
         var (bSamples, bFrames, bCh) = ReadAll(rb, rate);
         // The mix spans the longer source; the shorter one reads as zeros past its end via Sample.
         var frames = Math.Max(aFrames, bFrames);
         var split = layout == "split";
         var outCh = 2; // honest stereo: Discord on one side, game on the other
         var dst = new float[frames * outCh];
-        var aMono = channelsForOut;
         for (var i = 0; i < frames; i++)
         {
-            var a0 = Sample(aSamples, aFrames, aMono, i, 0);
-            var a1 = Sample(aSamples, aFrames, aMono, i, Math.Min(1, aMono - 1));
+            var a0 = Sample(aSamples, aFrames, aCh, i, 0);
+            var a1 = Sample(aSamples, aFrames, aCh, i, Math.Min(1, aCh - 1));
             var b0 = Sample(bSamples, bFrames, bCh, i, 0);
             var b1 = Sample(bSamples, bFrames, bCh, i, Math.Min(1, bCh - 1));
             if (split)
