@@ -181,14 +181,13 @@ internal sealed class NativeHost
         // No path means the user picks one; cancelling returns a null path and writes nothing.
         if (string.IsNullOrWhiteSpace(path))
         {
-            var defaultName = string.IsNullOrWhiteSpace(suggested) ? "untitled.wav" : suggested;
             using var dialog = new SaveFileDialog
             {
                 Title = "Save",
-                FileName = defaultName,
-                Filter = EncodedFileFilter(defaultName),
+                FileName = suggested,
+                Filter = SaveFilterFor(suggested),
                 FilterIndex = 1,
-                DefaultExt = Path.GetExtension(defaultName).TrimStart('.'),
+                DefaultExt = Path.GetExtension(suggested).TrimStart('.'),
                 AddExtension = true,
             };
 
@@ -486,8 +485,8 @@ internal sealed class NativeHost
         // less, leaves the rate unset and passes 0 to the recorder.
         if (args?["sampleRate"] is JsonValue sampleRateValue && sampleRateValue.TryGetValue<int>(out var sr))
             sampleRate = sr;
-        else if (int.TryParse(Str(args, "sampleRate", optional: true), out var sampleRateText))
-            sampleRate = sampleRateText;
+        else if (int.TryParse(Str(args, "sampleRate", optional: true), out var parsedSampleRate))
+            sampleRate = parsedSampleRate;
         if (!string.IsNullOrWhiteSpace(deviceId))
             _store.SetSetting("recDeviceId", deviceId!);
         if (!string.IsNullOrWhiteSpace(kind))
@@ -574,7 +573,7 @@ internal sealed class NativeHost
         _license.RequireExport(((requested.Length > 0 ? requested : target).TrimStart('.')), path);
     }
 
-    private string EncodedFileFilter(string name)
+    private string SaveFilterFor(string name)
     {
         var ext = Path.GetExtension(name).TrimStart('.');
         if (ext.Equals("wsmith", StringComparison.OrdinalIgnoreCase))

@@ -429,7 +429,7 @@ sealed class YtDlpUpdateService
           continue;
         }
         if (!response.IsSuccessStatusCode)
-          throw new HttpRequestException("GitHub could not provide the component update (HTTP " + (int)response.StatusCode + ").");
+          throw new HttpRequestException("GitHub could not provide the component update (HTTP " + status + ").");
         return response;
       }
       catch
